@@ -1,4 +1,4 @@
 namespace DORDAREN.Windows.Services;
 
 /// <summary>Server response measurement.</summary>
-public sealed record ServerResponseResult(int? Milliseconds, bool ProxyVerified);
+public sealed record ServerResponseResult(int? Milliseconds, bool ProxyVerified, string Message);

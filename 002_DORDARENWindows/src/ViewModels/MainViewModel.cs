@@ -453,6 +453,34 @@ public event EventHandler<string>? CopyRequested;
     [RelayCommand] private async Task ToggleConnectionAsync() { if (IsConnected) await DisconnectAsync(); else await ConnectSelectedAsync(); }
     [RelayCommand] private async Task ConnectThisServerAsync(ServerItemViewModel? server) { if (server is null) return; SelectedServer = server; await ConnectSelectedAsync(); }
 
+    private async Task ConnectSelectedAsync()
+    {
+        if (SelectedServer is null) { StatusMessage = "Choose a server to connect to."; return; }
+        // Premium servers connect only while the membership refresh has verified them.
+        if (SelectedServer.Profile.SourceId == PremiumServers.SourceId && !_premiumConnectionVerified)
+        {
+            StatusMessage = "Premium servers need an active DORDAREN membership.";
+            return;
+        }
+        IsBusy = true;
+        StatusMessage = "Connecting to " + SelectedServer.Name + "…";
+        try
+        {
+            NormalizeSettings();
+            await _core.StartAsync(SelectedServer.Profile, Settings);
+            ConnectionStatus = "Connected";
+            StatusMessage = "Connected to " + SelectedServer.Name + ".";
+            StartDurationTimer();
+        }
+        catch (Exception ex)
+        {
+            ConnectionStatus = "Disconnected";
+            StatusMessage = ex.Message;
+            StopDurationTimer();
+        }
+        finally { IsBusy = false; RefreshConnectionIndicators(); RefreshSettingsSummaries(); }
+    }
+
     private async Task DisconnectAsync()
     {
         var activeMode = _core.ActiveConnectionMode;
@@ -508,6 +536,23 @@ public event EventHandler<string>? CopyRequested;
         }
         finally { group.IsPinging = false; }
         StatusMessage = "Proxy response checks complete for " + group.Name + ".";
+    }
+
+    [RelayCommand]
+    private async Task PingServerAsync(ServerItemViewModel? server)
+    {
+        if (server is null || server.IsPinging) return;
+        if (IsConnected)
+        {
+            StatusMessage = "Disconnect before checking proxy responses.";
+            return;
+        }
+        server.IsPinging = true;
+        var result = await _latencyService.MeasureProxyResponseAsync(server.Profile, Settings);
+        server.LatencyMs = result.Milliseconds;
+        server.ScanStatus = result.Message;
+        server.IsPinging = false;
+        StatusMessage = server.Name + ": " + result.Message;
     }
 
     [RelayCommand]

@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Input;
@@ -8,9 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Platform.Storage;
-using DORDAREN.Core.Models;
-using DORDAREN.Core.Config;
-using DORDAREN.Windows.Platform;
 using DORDAREN.Windows.Services;
 using DORDAREN.Windows.ViewModels;
 
@@ -96,6 +94,7 @@ public partial class MainWindow : Window
         Grid.SetColumn(pingButton, 1);
         pingButton.Bind(ContentControl.ContentProperty, new Binding("PingText"));
         pingButton.Bind(TemplatedControl.ForegroundProperty, new Binding("PingBrush"));
+        pingButton.Bind(ToolTip.TipProperty, new Binding("ScanStatus"));
         pingButton.Classes.Add("ghost");
         pingButton.Click += ServerPingClick;
         // The ping button also carries the whole item in Tag, for the same reason as the select

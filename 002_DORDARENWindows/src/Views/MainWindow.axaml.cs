@@ -2,7 +2,9 @@ using System;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -40,6 +42,9 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        DataTemplates.Add(new FuncDataTemplate<ServerItemViewModel>(BuildServerRow));
+        DataTemplates.Add(new FuncDataTemplate<LogEntry>(BuildLogRow));
+        BuildMainMenuContextMenu();
         FitStartupWindow(restore: false);
         Opened += OnOpened;
         Closing += OnClosing;
@@ -65,9 +70,9 @@ public partial class MainWindow : Window
             menu.Items.Add(item);
         }
 
-        AddOption("Add server", () => _ = _viewModel.ImportFromClipboardAsync());
-        AddOption("Check all proxy responses", () => _ = _viewModel.PingAllSubscriptionsAsync());
-        AddOption("Update all subscriptions", () => _ = _viewModel.RefreshAllSubscriptionsAsync());
+        AddOption("Add server", () => _viewModel.OpenImportCommand.Execute(null));
+        AddOption("Check all proxy responses", () => _viewModel.PingAllCommand.Execute(null));
+        AddOption("Update all subscriptions", () => _viewModel.RefreshAllCommand.Execute(null));
         AddOption("Exit DORDAREN", ExitApplication);
         button.ContextMenu = menu;
         menu.Open(button);
@@ -380,8 +385,8 @@ public partial class MainWindow : Window
             WindowStartupLocation = WindowStartupLocation.CenterOwner
         };
         var panel = new StackPanel { Margin = new Thickness(24), Spacing = 12 };
-        var name = new TextBox { Text = group.Name, PlaceholderText = "Subscription name" };
-        var url = new TextBox { Text = group.Source.Url, PlaceholderText = "Subscription URL" };
+        var name = new TextBox { Text = group.Name, Watermark = "Subscription name" };
+        var url = new TextBox { Text = group.Source.Url, Watermark = "Subscription URL" };
         if (deleting)
         {
             panel.Children.Add(new TextBlock
