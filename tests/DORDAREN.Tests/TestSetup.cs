@@ -61,7 +61,7 @@ public static class TestSetup
         return port;
     }
 
-    public static string VlessLink(int port, string name) => $"vless://{Guid.NewGuid()}@127.0.0.1:{port}?security=none#{name}";
+    public static string VlessLink(int port, string name) => $"vless://{Guid.NewGuid()}@127.0.0.1:{port}?security=none#{Uri.EscapeDataString(name)}";
 }
 
 /// <summary>A loopback server that answers every request with 204, whatever its host.</summary>
