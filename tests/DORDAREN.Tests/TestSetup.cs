@@ -72,7 +72,7 @@ public sealed class NoContentServer : IDisposable
     public NoContentServer()
     {
         _listener.Start();
-        _ = ServeAsync();
+        _ = Task.Run(ServeAsync);
     }
 
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
@@ -86,8 +86,11 @@ public sealed class NoContentServer : IDisposable
             var stream = client.GetStream();
             var request = new StringBuilder();
             var buffer = new byte[4096];
-            while (!request.ToString().Contains("\r\n\r\n"))
-                request.Append(Encoding.ASCII.GetString(buffer, 0, await stream.ReadAsync(buffer)));
+            int read;
+            // A connection that only checks the port closes without a request.
+            while (!request.ToString().Contains("\r\n\r\n") && (read = await stream.ReadAsync(buffer)) > 0)
+                request.Append(Encoding.ASCII.GetString(buffer, 0, read));
+            if (!request.ToString().Contains("\r\n\r\n")) continue;
             Interlocked.Increment(ref Requests);
             await stream.WriteAsync("HTTP/1.1 204 No Content\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"u8.ToArray());
         }
@@ -106,7 +109,7 @@ public sealed class FeedServer : IDisposable
         Url = $"http://127.0.0.1:{TestSetup.FreePort()}/sub";
         _listener.Prefixes.Add(Url.Replace("sub", ""));
         _listener.Start();
-        _ = ServeAsync();
+        _ = Task.Run(ServeAsync);
     }
 
     public string Url { get; }
