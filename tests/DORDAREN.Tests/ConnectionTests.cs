@@ -9,13 +9,19 @@ namespace DORDAREN.Tests;
 
 public class ConnectionTests
 {
+    private static async Task<MainViewModel> ImportedViewModelAsync(int serverPort)
+    {
+        var viewModel = TestSetup.NewViewModel();
+        viewModel.ImportInput = TestSetup.VlessLink(serverPort, "Local");
+        await viewModel.ImportCommand.ExecuteAsync(null);
+        return viewModel;
+    }
+
     [AvaloniaFact]
     public async Task ConnectRunsTheEngineToTheServerAndDisconnectEndsIt()
     {
         using var server = new NoContentServer();
-        var viewModel = TestSetup.NewViewModel();
-        viewModel.ImportInput = TestSetup.VlessLink(server.Port, "Local");
-        await viewModel.ImportCommand.ExecuteAsync(null);
+        var viewModel = await ImportedViewModelAsync(server.Port);
         var port = TestSetup.FreePort();
         viewModel.Settings.SystemProxyPort = port;
 
@@ -36,9 +42,7 @@ public class ConnectionTests
     {
         using var server = new NoContentServer();
         using var taken = new NoContentServer();
-        var viewModel = TestSetup.NewViewModel();
-        viewModel.ImportInput = TestSetup.VlessLink(server.Port, "Local");
-        await viewModel.ImportCommand.ExecuteAsync(null);
+        var viewModel = await ImportedViewModelAsync(server.Port);
         viewModel.Settings.SystemProxyPort = taken.Port;
 
         await viewModel.ToggleConnectionCommand.ExecuteAsync(null);
@@ -51,9 +55,7 @@ public class ConnectionTests
     [AvaloniaFact]
     public async Task AMissingEngineEndsInAMessage()
     {
-        var viewModel = TestSetup.NewViewModel();
-        viewModel.ImportInput = TestSetup.VlessLink(TestSetup.FreePort(), "Local");
-        await viewModel.ImportCommand.ExecuteAsync(null);
+        var viewModel = await ImportedViewModelAsync(TestSetup.FreePort());
         var engine = BundledXrayInstaller.ExecutablePath;
         File.Move(engine, engine + ".away");
         try { await viewModel.ToggleConnectionCommand.ExecuteAsync(null); }
@@ -66,9 +68,7 @@ public class ConnectionTests
     public async Task AnEngineThatEndsByItselfIsReported()
     {
         using var server = new NoContentServer();
-        var viewModel = TestSetup.NewViewModel();
-        viewModel.ImportInput = TestSetup.VlessLink(server.Port, "Local");
-        await viewModel.ImportCommand.ExecuteAsync(null);
+        var viewModel = await ImportedViewModelAsync(server.Port);
         viewModel.Settings.SystemProxyPort = TestSetup.FreePort();
         await viewModel.ToggleConnectionCommand.ExecuteAsync(null);
         Assert.True(viewModel.IsConnected);
