@@ -14,10 +14,10 @@ if (args.FirstOrDefault() != "run" || configIndex == 0 || configIndex >= args.Le
 var config = JsonNode.Parse(File.ReadAllText(args[configIndex]))!;
 var proxy = config["outbounds"]!.AsArray().First(outbound => (string?)outbound!["tag"] == "proxy")!;
 // sing-box names the server on the outbound; Xray in its settings' vnext or servers list.
+var xrayServer = proxy["settings"]?["vnext"]?[0] ?? proxy["settings"]?["servers"]?[0];
 var target = proxy["server"] is not null
     ? ((string)proxy["server"]!, (int)proxy["server_port"]!)
-    : ((string)(proxy["settings"]!["vnext"] ?? proxy["settings"]!["servers"])![0]!["address"]!,
-       (int)(proxy["settings"]!["vnext"] ?? proxy["settings"]!["servers"])![0]!["port"]!);
+    : ((string)xrayServer!["address"]!, (int)xrayServer["port"]!);
 Log($"engine stand-in started; proxy outbound {target.Item1}:{target.Item2}");
 
 var listeners = new List<Task>();

@@ -73,7 +73,8 @@ public class ConnectionTests
         await viewModel.ToggleConnectionCommand.ExecuteAsync(null);
         Assert.True(viewModel.IsConnected);
 
-        foreach (var engine in System.Diagnostics.Process.GetProcessesByName("xray")) engine.Kill();
+        foreach (var engine in System.Diagnostics.Process.GetProcessesByName("xray").Where(process => process.MainModule?.FileName == BundledXrayInstaller.ExecutablePath))
+            engine.Kill();
         await TestSetup.WaitUntil(() => viewModel.StatusMessage.Contains("stopped unexpectedly"));
         Assert.Equal(("Disconnected", false), (viewModel.ConnectionStatus, viewModel.IsConnected));
     }
