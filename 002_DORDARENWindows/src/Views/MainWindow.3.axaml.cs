@@ -31,6 +31,7 @@ public partial class MainWindow : Window
 
         var selectButton = new Button
         {
+            HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Stretch
         };
         Grid.SetColumn(selectButton, 0);
