@@ -45,10 +45,14 @@ public class ParserAndConfigTests
     public void SingBoxConfigHasEachModesInboundsAndLanCredentials()
     {
         var settings = new AppSettings { AllowLanProxy = true, LanProxyUsername = " friend ", LanProxyPassword = "pw" };
-        var proxy = JsonNode.Parse(new CoreConfigBuilder().Build(Profile(), settings, systemProxyPort: 3080, lanProxyPort: 3082))!["inbounds"]!.AsArray();
+        var config = JsonNode.Parse(new CoreConfigBuilder().Build(Profile(), settings, systemProxyPort: 3080, lanProxyPort: 3082))!;
+        var proxy = config["inbounds"]!.AsArray();
         Assert.Equal(["mixed", "mixed"], proxy.Select(inbound => (string)inbound!["type"]!));
         Assert.Equal(("127.0.0.1", 3080), ((string)proxy[0]!["listen"]!, (int)proxy[0]!["listen_port"]!));
         Assert.Equal(("0.0.0.0", "friend", "pw"), ((string)proxy[1]!["listen"]!, (string)proxy[1]!["users"]![0]!["username"]!, (string)proxy[1]!["users"]![0]!["password"]!));
+        // The server's hostname is looked up outside the proxy that it leads to.
+        var resolver = (string)config["outbounds"]![0]!["domain_resolver"]!;
+        Assert.Null(config["dns"]!["servers"]!.AsArray().Single(server => (string)server!["tag"]! == resolver)!["detour"]);
 
         settings.ConnectionMode = ConnectionMode.FullDeviceTunnel;
         var tunnel = JsonNode.Parse(new CoreConfigBuilder().Build(Profile(), settings, [IPAddress.Parse("192.0.2.10"), IPAddress.Parse("2001:db8::1")]))!;

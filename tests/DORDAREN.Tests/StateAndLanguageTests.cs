@@ -1,6 +1,7 @@
 using DORDAREN.Windows.Localization;
 using DORDAREN.Windows.Models;
 using DORDAREN.Windows.Services;
+using DORDAREN.Windows.ViewModels;
 
 namespace DORDAREN.Tests;
 
@@ -23,6 +24,13 @@ public class StateAndLanguageTests
         Assert.True(File.Exists(Path.Combine(folder, "DORDAREN", "state.json")));
         Assert.Equal(("Saved", state.Profiles[0].Id, state.Profiles[0].Uuid), (loaded.Profiles[0].Name, loaded.SelectedProfileId, loaded.Profiles[0].Uuid));
         Assert.Equal((ConnectionMode.FullDeviceTunnel, "de"), (loaded.Settings.ConnectionMode, loaded.Settings.InterfaceLanguage));
+
+        // A start keeps the three proxy ports apart, even when two of them sit at the top.
+        (state.Settings.SystemProxyPort, state.Settings.SocksProxyPort, state.Settings.LanProxyPort) = (65535, 65534, 65534);
+        await store.SaveAsync(state, default);
+        var viewModel = new MainViewModel();
+        await viewModel.InitializeAsync().WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.Equal((65535, 65534, 65533), (viewModel.Settings.SystemProxyPort, viewModel.Settings.SocksProxyPort, viewModel.Settings.LanProxyPort));
     }
 
     [Fact]

@@ -54,6 +54,13 @@ public sealed class CoreConfigBuilder
             rules.Add(new JsonObject { ["ip_is_private"] = true, ["outbound"] = "direct" });
 
         var dns = BuildDns(settings);
+        // A server left as a hostname is looked up by the system's resolver, because the preset's
+        // DNS servers are reached through the very proxy that this lookup has to find.
+        if (selectedAddress is null && !IPAddress.TryParse(profile.Server, out _) && settings.DnsPreset != DnsPreset.Local)
+        {
+            dns["servers"]!.AsArray().Add(new JsonObject { ["type"] = "local", ["tag"] = "local" });
+            outbound["domain_resolver"] = "local";
+        }
         // The route's default_domain_resolver must name an existing DNS server tag, so a missing
         // one stops the build here rather than in the engine.
         var defaultResolver = dns["final"]?.GetValue<string>() ?? throw new InvalidOperationException("A default DNS resolver is required.");
@@ -268,8 +275,8 @@ public sealed class CoreConfigBuilder
     private static JsonObject BuildDns(AppSettings settings)
     {
         var servers = new JsonArray();
-        // All DNS servers are reached through the proxy outbound, so lookups do not leak onto the
-        // local network.
+        // The preset's DNS servers are reached through the proxy outbound, so lookups do not leak
+        // onto the local network.
         void AddUdp(string tag, string server) => servers.Add(new JsonObject
         {
             ["type"] = "udp",

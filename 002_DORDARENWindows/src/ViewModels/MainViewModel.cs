@@ -1221,9 +1221,14 @@ public event EventHandler<string>? CopyRequested;
         while (Settings.SocksProxyPort == Settings.SystemProxyPort)
             Settings.SocksProxyPort = Settings.SocksProxyPort == 65535 ? 65534 : Settings.SocksProxyPort + 1;
         // The LAN port must differ from both local ports, so the loop may run twice. For example,
-        // with HTTP 8000, SOCKS 8001 and LAN 8000, LAN becomes 8001 and then 8002.
+        // with HTTP 8000, SOCKS 8001 and LAN 8000, LAN becomes 8001 and then 8002. Once it reaches
+        // 65535 it keeps stepping down, so HTTP 65535 and SOCKS 65534 leave LAN at 65533.
+        var lanStep = 1;
         while (Settings.LanProxyPort == Settings.SystemProxyPort || Settings.LanProxyPort == Settings.SocksProxyPort)
-            Settings.LanProxyPort = Settings.LanProxyPort == 65535 ? 65534 : Settings.LanProxyPort + 1;
+        {
+            if (Settings.LanProxyPort == 65535) lanStep = -1;
+            Settings.LanProxyPort += lanStep;
+        }
         Settings.PingTimeoutSeconds = Math.Clamp(Settings.PingTimeoutSeconds, 1, 15);
         // A stored MTU of exactly 9000 is reset to 1400 before clamping. Every other value is only
         // clamped into the 1280–9000 range.
