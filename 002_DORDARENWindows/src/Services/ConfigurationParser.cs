@@ -148,9 +148,10 @@ public static partial class ConfigurationParser
             if (string.IsNullOrWhiteSpace(id)) throw new ConfigurationParseException("Authentication information is missing.");
             var network = JsonString(root, "net");
             var tls = JsonString(root, "tls");
+            var name = JsonString(root, "ps");
             return new ProxyProfile
             {
-                Name = JsonString(root, "ps") ?? server, ProtocolType = ProxyProtocol.Vmess, Server = server, Port = port,
+                Name = string.IsNullOrWhiteSpace(name) ? server : name, ProtocolType = ProxyProtocol.Vmess, Server = server, Port = port,
                 Uuid = id, Transport = ParseTransport(network), Security = string.IsNullOrWhiteSpace(tls) ? null : tls,
                 ServerName = JsonString(root, "sni"), Fingerprint = JsonString(root, "fp"),
                 Encryption = JsonString(root, "scy") ?? "auto", AlterId = JsonInt(root, "aid"), Host = JsonString(root, "host"),
