@@ -83,7 +83,7 @@ internal static class WinInetGlobalProxy
         {
             for (int i = 0; i < values.Count; i++)
                 Marshal.StructureToPtr(new Option { Kind = values[i].Kind, Value = values[i].Value }, options + i * optionSize, false);
-            var value = new OptionList
+            var list = new OptionList
             {
                 Size = Marshal.SizeOf<OptionList>(),
                 Count = values.Count,
@@ -91,7 +91,7 @@ internal static class WinInetGlobalProxy
             };
             // The option list travels by reference with its own size as the length, so Size must
             // match the struct layout.
-            if (!InternetSetOptionW(0, PerConnectionOption, ref value, value.Size))
+            if (!InternetSetOptionW(0, PerConnectionOption, ref list, list.Size))
                 throw new Win32Exception(Marshal.GetLastWin32Error(), "Windows rejected the LAN proxy change.");
             // Notifying of the change and then refreshing lets running WinInet clients pick up the
             // new proxy; their results are not checked.

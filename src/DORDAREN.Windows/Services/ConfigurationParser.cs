@@ -170,7 +170,7 @@ public static partial class ConfigurationParser
         var name = fragmentIndex >= 0 ? Uri.UnescapeDataString(payload[(fragmentIndex + 1)..]) : null;
         // Plugin options after '?' are discarded.
         var body = (fragmentIndex >= 0 ? payload[..fragmentIndex] : payload).Split('?', 2)[0];
-        string method;
+        string userInfo;
         string endpoint;
         // LastIndexOf lets the credential part itself contain '@'.
         var separator = body.LastIndexOf('@');
@@ -179,7 +179,7 @@ public static partial class ConfigurationParser
             var credentialValue = Uri.UnescapeDataString(body[..separator]);
             // The credential may be plain "method:password" or Base64 of it; if decoding fails the
             // text is used as is.
-            method = DecodeBase64(credentialValue) ?? credentialValue;
+            userInfo = DecodeBase64(credentialValue) ?? credentialValue;
             endpoint = body[(separator + 1)..];
         }
         else
@@ -187,18 +187,18 @@ public static partial class ConfigurationParser
             var decoded = DecodeBase64(body);
             // The fully encoded form is Base64 of "method:password@host:port".
             if (decoded == null || (separator = decoded.LastIndexOf('@')) < 0) throw new ConfigurationParseException("The encoded Shadowsocks configuration is invalid.");
-            method = decoded[..separator];
+            userInfo = decoded[..separator];
             endpoint = decoded[(separator + 1)..];
         }
-        var passwordIndex = method.IndexOf(':');
+        var passwordIndex = userInfo.IndexOf(':');
         // Requires a non-empty method before the first ':' and a non-empty password after it; the
         // password may itself contain ':'.
-        if (passwordIndex <= 0 || passwordIndex == method.Length - 1) throw new ConfigurationParseException("Authentication information is missing.");
+        if (passwordIndex <= 0 || passwordIndex == userInfo.Length - 1) throw new ConfigurationParseException("Authentication information is missing.");
         // A dummy user info and scheme let Uri parse host and port, including bracketed IPv6.
         if (!Uri.TryCreate("ss://placeholder@" + endpoint, UriKind.Absolute, out var endpointUri) || string.IsNullOrWhiteSpace(endpointUri.Host)) throw new ConfigurationParseException("The Shadowsocks server address is invalid.");
         if (endpointUri.Port is <= 0 or > 65535) throw new ConfigurationParseException("The server port is missing or invalid.");
-        var encryption = method[..passwordIndex];
-        return new ProxyProfile { Name = string.IsNullOrWhiteSpace(name) ? endpointUri.Host : name, ProtocolType = ProxyProtocol.Shadowsocks, Server = endpointUri.Host.Trim('[', ']'), Port = endpointUri.Port, Password = method[(passwordIndex + 1)..], Transport = TransportType.Tcp, Security = encryption, Encryption = encryption, RawLink = value };
+        var encryption = userInfo[..passwordIndex];
+        return new ProxyProfile { Name = string.IsNullOrWhiteSpace(name) ? endpointUri.Host : name, ProtocolType = ProxyProtocol.Shadowsocks, Server = endpointUri.Host.Trim('[', ']'), Port = endpointUri.Port, Password = userInfo[(passwordIndex + 1)..], Transport = TransportType.Tcp, Security = encryption, Encryption = encryption, RawLink = value };
     }
 
     private static Dictionary<string, string> ParseQuery(string query)

@@ -82,7 +82,7 @@ public sealed class XrayConfigBuilder
         return result;
     }
 
-    private static JsonObject BuildLanInbound(AppSettings app, int port)
+    private static JsonObject BuildLanInbound(AppSettings settings, int port)
     {
         return new JsonObject
         {
@@ -98,8 +98,8 @@ public sealed class XrayConfigBuilder
                     {
                         // A blank username falls back to "dordaren". Other usernames are trimmed, but
                         // the password is written as given.
-                        ["user"] = string.IsNullOrWhiteSpace(app.LanProxyUsername) ? "dordaren" : app.LanProxyUsername.Trim(),
-                        ["pass"] = Required(app.LanProxyPassword, "LAN proxy password")
+                        ["user"] = string.IsNullOrWhiteSpace(settings.LanProxyUsername) ? "dordaren" : settings.LanProxyUsername.Trim(),
+                        ["pass"] = Required(settings.LanProxyPassword, "LAN proxy password")
                     }
                 }
             }

@@ -333,16 +333,16 @@ public event EventHandler<string>? CopyRequested;
         var startupMessages = await Task.WhenAll(startupTasks);
         // The first non-empty message wins. If proxy recovery reported one, that is shown even
         // when engine setup also failed.
-        var engineInstallError = startupMessages.FirstOrDefault(message => !string.IsNullOrWhiteSpace(message));
+        var startupError = startupMessages.FirstOrDefault(message => !string.IsNullOrWhiteSpace(message));
         UpdateCoreStatus();
-        StatusMessage = engineInstallError ?? (Groups.Count == 0 ? "Import your first server to begin." : "Ready");
+        StatusMessage = startupError ?? (Groups.Count == 0 ? "Import your first server to begin." : "Ready");
         await RefreshMembershipAsync();
         _membershipTimer.Start(); _publicScanTimer.Start();
         if (NetworkInterface.GetIsNetworkAvailable()) _ = ScanPublicAsync();
         if (IsAddedSource) _ = CheckAddedServersAsync();
         // Auto-connect is skipped when engine setup reported an error. A proxy-recovery message
         // also counts as an error here.
-        if (Settings.AutoConnectOnStartup && SelectedServer is not null && engineInstallError is null)
+        if (Settings.AutoConnectOnStartup && SelectedServer is not null && startupError is null)
             await ConnectSelectedAsync();
     }
 
@@ -875,7 +875,7 @@ public event EventHandler<string>? CopyRequested;
                     Groups.Add(publicGroup);
                     OnPropertyChanged(nameof(VisibleGroups));
                 }
-                var fetchedThisUpdate = 0;
+                var addedThisUpdate = 0;
                 var processed = 0;
                 // At most 150 rows are touched per update and at most 50 of them may be new, so a
                 // large scan result cannot flood the list in one UI pass. Rows past the cap are
@@ -890,11 +890,11 @@ public event EventHandler<string>? CopyRequested;
                     var key = CommunityScanner.ConfigurationKey(profile);
                     if (!publicRows.TryGetValue(key, out var row))
                     {
-                        if (fetchedThisUpdate >= 50) continue;
+                        if (addedThisUpdate >= 50) continue;
                         row = new ServerItemViewModel(profile);
                         publicRows.Add(key, row);
                         publicGroup.AddServer(row);
-                        fetchedThisUpdate++;
+                        addedThisUpdate++;
                     }
                     // A key the scanner has already checked but has no latency for gets "No TCP
                     // response". Any key not yet checked is shown as still testing.
