@@ -2,13 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Threading.Channels;
 
 namespace DORDAREN.Windows.Services
 {
@@ -142,9 +136,8 @@ namespace DORDAREN.Windows.Services
         internal static bool Matches(string server)
         {
             Settings current = Read();
-            // Bit 2 is the Proxy flag; a matching server string alone does not count if the proxy
-            // flag is cleared.
-            return (current.Flags & 2) != 0 && string.Equals(current.Server, server, StringComparison.OrdinalIgnoreCase);
+            // A matching server string alone does not count if the Proxy flag is cleared.
+            return (current.Flags & Proxy) != 0 && string.Equals(current.Server, server, StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -1,10 +1,3 @@
-using System.Formats.Asn1;
-using System.IO.Compression;
-using System.Net;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using DORDAREN.Windows.Models;
@@ -63,7 +56,7 @@ public sealed class XrayConfigBuilder
 
     private static JsonObject BuildInbound(string tag, string listen, int port, string protocol)
     {
-        var result = new JsonObject
+        return new JsonObject
         {
             ["tag"] = tag,
             ["listen"] = listen,
@@ -79,7 +72,6 @@ public sealed class XrayConfigBuilder
                 ["routeOnly"] = true
             }
         };
-        return result;
     }
 
     private static JsonObject BuildLanInbound(AppSettings settings, int port)
@@ -282,9 +274,7 @@ public sealed class XrayConfigBuilder
                 ["allowInsecure"] = profile.AllowInsecure
             };
             if (!string.IsNullOrWhiteSpace(profile.Fingerprint)) tls["fingerprint"] = profile.Fingerprint;
-            // Each entry is cast to JsonNode? so that the array constructor takes them as its
-            // params array of nodes.
-            if (profile.Alpn.Count > 0) tls["alpn"] = new JsonArray(profile.Alpn.Select(value => (JsonNode?)JsonValue.Create(value)).ToArray());
+            if (profile.Alpn.Count > 0) tls["alpn"] = new JsonArray(profile.Alpn.Select(value => JsonValue.Create(value)).ToArray());
             result["tlsSettings"] = tls;
         }
         else if (security == "reality")

@@ -260,14 +260,13 @@ public event EventHandler<string>? CopyRequested;
             if (NetworkInterface.GetIsNetworkAvailable() && !IsScanning)
                 await ScanPublicAsync();
         };
-        var logs = new LogStore();
-        _logs = logs;
-        Logs = logs.Entries;
+        _logs = new LogStore();
+        Logs = _logs.Entries;
         _stateStore = new();
         _subscriptionImporter = new();
         _latencyService = new();
         _systemProxy = new();
-        _core = new(new CoreConfigBuilder(), new XrayConfigBuilder(), logs, _systemProxy);
+        _core = new(new CoreConfigBuilder(), new XrayConfigBuilder(), _logs, _systemProxy);
         // The core raises this event from outside the UI thread, so the state reset is posted to
         // the dispatcher.
         _core.UnexpectedStop += (_, message) => Dispatcher.UIThread.Post(() =>
@@ -329,8 +328,7 @@ public event EventHandler<string>? CopyRequested;
         StartSubscriptionUpdateTimer();
         CoreStatus = "Preparing bundled engines…";
         StatusMessage = "Preparing DORDAREN…";
-        var startupTasks = new[] { proxyRecoveryTask, enginePreparationTask };
-        var startupMessages = await Task.WhenAll(startupTasks);
+        var startupMessages = await Task.WhenAll(proxyRecoveryTask, enginePreparationTask);
         // The first non-empty message wins. If proxy recovery reported one, that is shown even
         // when engine setup also failed.
         var startupError = startupMessages.FirstOrDefault(message => !string.IsNullOrWhiteSpace(message));
