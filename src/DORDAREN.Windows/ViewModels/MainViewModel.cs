@@ -217,7 +217,7 @@ public partial class MainViewModel : ViewModelBase
     public string EmptyMessage => Groups.Sum(group => group.Servers.Count) == 0
         ? "Import a share link or subscription to begin."
         : "Choose a server from the sidebar.";
-public event EventHandler<string>? CopyRequested;
+    public event EventHandler<string>? CopyRequested;
     public event EventHandler? BrowseCoreRequested;
 
     private readonly AppStateStore _stateStore;
@@ -245,7 +245,9 @@ public event EventHandler<string>? CopyRequested;
     private bool _pendingSubscriptionTimerUpdate;
     private bool _initialized;
 
-    public MainViewModel() : this(WindowsStartupManager.IsPackaged) { } internal MainViewModel(bool isStorePackage)
+    public MainViewModel() : this(WindowsStartupManager.IsPackaged) { }
+
+    internal MainViewModel(bool isStorePackage)
     {
         IsStorePackage = isStorePackage;
         _membershipTimer.Tick += async (_, _) =>
